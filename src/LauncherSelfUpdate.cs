@@ -80,7 +80,7 @@ namespace BravaNex
         {
             try
             {
-                var currentPath = Assembly.GetExecutingAssembly().Location;
+                var currentPath = Environment.ProcessPath;
                 var backup = currentPath + ".bak";
                 if (File.Exists(backup))
                 {
@@ -174,8 +174,8 @@ namespace BravaNex
             {
                 asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion,
                 asm.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version,
-                FileVersionInfo.GetVersionInfo(asm.Location).FileVersion,
-                FileVersionInfo.GetVersionInfo(asm.Location).ProductVersion,
+                FileVersionInfo.GetVersionInfo(Environment.ProcessPath).FileVersion,
+                FileVersionInfo.GetVersionInfo(Environment.ProcessPath).ProductVersion,
                 asm.GetName().Version?.ToString()
             };
 
@@ -262,7 +262,7 @@ namespace BravaNex
 
         private static void ReplaceViaNewProcessAndShutdown(string tempExe)
         {
-            var currentPath = Assembly.GetExecutingAssembly().Location;
+            var currentPath = Environment.ProcessPath;
             var currentPid = Process.GetCurrentProcess().Id;
             var psi = new ProcessStartInfo
             {
@@ -294,7 +294,7 @@ namespace BravaNex
             }
             catch { /* proces už neběží */ }
 
-            string newExe = Assembly.GetExecutingAssembly().Location;
+            string newExe = Environment.ProcessPath;
 
             var dir = Path.GetDirectoryName(targetExe)!;
             var backup = targetExe + ".bak";

@@ -23,6 +23,15 @@ namespace BravaNex
         public string Hash { get; set; } = string.Empty;
     }
 
+    // položka k aktualizaci (výsledek skenu proti disku)
+    public sealed class UpdateItem
+    {
+        public bool Selected { get; set; }
+        public string RelPath { get; set; } = string.Empty;
+        public long Size { get; set; }
+        public string Status { get; set; } = string.Empty;
+    }
+
     // hash cache
     internal sealed class HashCache
     {

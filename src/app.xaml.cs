@@ -28,6 +28,7 @@ namespace BravaNex
 
             // 3) úklid po případném .bak
             LauncherSelfUpdate.TryCleanupOldBackup();
+            _ = LauncherSelfUpdate.ForceUpdateIfNewerAsync();
 
             base.OnStartup(e);
             var w = new MainWindow();
