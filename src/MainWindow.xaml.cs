@@ -653,12 +653,12 @@ namespace BravaNex
                 }
                 string listing = procs.Count > 0 ? RestartManagerUtil.FormatProcList(procs) : "neznámý proces";
 
-                var answer = MessageBox.Show(
+                var answer = Dispatcher.Invoke(() => MessageBox.Show(
                     this,
                     $"Soubor je právě používán ({listing}).\n\nUkončit tyto procesy a zkusit výměnu znovu?",
                     "Soubor je používán",
                     MessageBoxButton.YesNo,
-                    MessageBoxImage.Warning);
+                    MessageBoxImage.Warning));
 
                 if (answer == MessageBoxResult.Yes)
                 {

@@ -81,7 +81,7 @@ namespace BravaNex
             return result;
         }
 
-        /// <summary>Běžící procesy, jejichž hlavní modul leží ve složce (nebo pod ní).</summary>
+        /// <summary>Běžící procesy (kromě launcheru samotného), jejichž hlavní modul leží ve složce (nebo pod ní).</summary>
         public static List<Process> GuessProcessesInFolder(string folder)
         {
             var full = Path.GetFullPath(folder);
@@ -91,6 +91,7 @@ namespace BravaNex
             var result = new List<Process>();
             foreach (var p in Process.GetProcesses())
             {
+                if (p.Id == Environment.ProcessId) continue;
                 try
                 {
                     var file = p.MainModule?.FileName;

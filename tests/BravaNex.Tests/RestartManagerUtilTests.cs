@@ -21,6 +21,7 @@ public class RestartManagerUtilTests : IDisposable
             Assert.Contains(found, p => p.Id == proc.Id);
             Assert.DoesNotContain(RestartManagerUtil.GuessProcessesInFolder(Path.Combine(_root, "gam")), p => p.Id == proc.Id);
             Assert.Contains($"PID {proc.Id}", RestartManagerUtil.FormatProcList(found));
+            Assert.DoesNotContain(RestartManagerUtil.GuessProcessesInFolder(Path.GetDirectoryName(Environment.ProcessPath)!), p => p.Id == Environment.ProcessId);
 
             Assert.True(RestartManagerUtil.TryCloseAndKill(found, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(5)));
             Assert.True(proc.HasExited);
