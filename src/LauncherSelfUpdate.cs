@@ -292,7 +292,7 @@ namespace BravaNex
                 var proc = Process.GetProcessById(oldPid);
                 if (!proc.HasExited) { if (!proc.WaitForExit(waitMs)) throw new TimeoutException("Původní proces se včas neukončil."); }
             }
-            catch { /* proces už neběží */ }
+            catch (Exception ex) when (ex is not TimeoutException) { /* proces už neběží */ }
 
             string newExe = Environment.ProcessPath;
 
@@ -309,7 +309,6 @@ namespace BravaNex
                 try
                 {
                     TryReplaceCrossVolumeSafe(newExe, targetExe, backup, tempCopy);
-                    StartTarget(targetExe);
                     break;
                 }
                 catch (Exception) when (attempt < 12)
@@ -317,6 +316,7 @@ namespace BravaNex
                     System.Threading.Thread.Sleep(500);
                 }
             }
+            StartTarget(targetExe);
         }
         private static void TryReplaceCrossVolumeSafe(string newExe, string targetExe, string backup, string tempCopy)
         {

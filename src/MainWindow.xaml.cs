@@ -330,7 +330,7 @@ namespace BravaNex
             return candidate;
         }
 
-        private void CreateOrUpdateDesktopShortcut(string exePath, string iconPath)
+        private bool CreateOrUpdateDesktopShortcut(string exePath, string iconPath)
         {
             try
             {
@@ -339,7 +339,7 @@ namespace BravaNex
                 var shortcutsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Galnevo UO.lnk");
 
                 // The shortcut is built through the WScript.Shell COM object using late binding.
-                // Any failure is swallowed.
+                // Any failure is swallowed and reported as false.
                 var shellType = Type.GetTypeFromProgID("WScript.Shell");
                 dynamic shell = Activator.CreateInstance(shellType);
                 dynamic shortcut = shell.CreateShortcut(shortcutsPath);
@@ -353,9 +353,11 @@ namespace BravaNex
                     shortcut.IconLocation = iconPath;
 
                 shortcut.Save();
+                return true;
             }
             catch (Exception ex)
             {
+                return false;
             }
         }
 
@@ -382,7 +384,11 @@ namespace BravaNex
             var selected = (AssistantSelector.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Razor Enhanced";
             var iconPath = GetAssistantIconPath(_installPath, selected);
 
-            CreateOrUpdateDesktopShortcut(exeTarget, iconPath);
+            if (!CreateOrUpdateDesktopShortcut(exeTarget, iconPath))
+            {
+                StatusText.Text = "❌ Zástupce se nepodařilo vytvořit.";
+                return;
+            }
 
             ShortcutButton.IsEnabled = false;
             StatusText.Text = "✅ Zástupce byl vytvořen/aktualizován na ploše.";
@@ -473,8 +479,9 @@ namespace BravaNex
             }
 
             _installPath = dlg.SelectedPath;
-            // The chosen path is saved before the sync, so it is kept even if the sync fails.
-            File.WriteAllText(ConfigFile, _installPath);
+            // The chosen path is saved before the sync, so it is kept even if the sync fails. A
+            // working directory without write access only skips the save.
+            try { File.WriteAllText(ConfigFile, _installPath); } catch { }
 
             BrowseButton.IsEnabled = false;
             StatusText.Text = "Kontroluji soubory…";
@@ -695,7 +702,7 @@ namespace BravaNex
                 {
                     using var linked = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
                     linked.CancelAfter(perRequestTimeout);
-                    var resp = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, linked.Token);
+                    using var resp = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, linked.Token);
                     resp.EnsureSuccessStatusCode();
                     var s = await resp.Content.ReadAsStringAsync(linked.Token);
                     return s;
@@ -1041,7 +1048,7 @@ namespace BravaNex
                     items.Add(new UpdateItem
                     {
                         Selected = true,
-                        RelPath = rel,
+                        RelPath = relRaw,
                         Size = mf.Size,
                         Status = File.Exists(local) ? "Aktualizace" : "Nový"
                     });
@@ -1180,7 +1187,7 @@ namespace BravaNex
                     if (!File.Exists(dst) || new FileInfo(dst).Length != mf.Size || !HashMatches(dst, mf.Hash))
                         throw new InvalidOperationException("Soubor po instalaci nesedí: " + uiItem);
                     var fi = new FileInfo(dst);
-                    cache2.PutKnown(uiItem, fi.Length, fi.LastWriteTimeUtc, (mf.Hash ?? "").ToLowerInvariant());
+                    cache2.PutKnown(NormalizeRel(uiItem), fi.Length, fi.LastWriteTimeUtc, (mf.Hash ?? "").ToLowerInvariant());
                 }
                 cache2.Save();
 

@@ -37,11 +37,12 @@ namespace BravaNex
         }
         private static void RunReplaceModeAndExit(string[] args)
         {
+            // cíl sdílí i obnova ze zálohy níže
+            string target = null;
             try
             {
                 // Sesbírej parametry z více možných podob:
                 // "--replace PATH" | "--replace=PATH" | "--replace:PATH"
-                string target = null;
                 int pid = -1;
                 int waitMs = 180_000;
 
@@ -149,7 +150,6 @@ namespace BravaNex
                             File.Move(tempNew, target);
                         }
 
-                        StartTargetProcess(target);
                         break;
                     }
                     catch
@@ -158,13 +158,13 @@ namespace BravaNex
                         System.Threading.Thread.Sleep(500);
                     }
                 }
+                StartTargetProcess(target);
             }
             catch
             {
                 // neúspěch → zkus obnovit původní verzi ze zálohy
                 try
                 {
-                    string target = null;
                     foreach (var a in args ?? Array.Empty<string>())
                     {
                         if (a.StartsWith("--replace=", StringComparison.OrdinalIgnoreCase) ||
