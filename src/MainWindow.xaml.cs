@@ -932,7 +932,7 @@ namespace BravaNex
                 }
 
                 // Deduplicate
-                locking = LinqCompat.DistinctBy(locking, p =>
+                locking = locking.DistinctBy(p =>
                 {
                     try { return p.Id; } catch { return -1; }
                 }).ToList();
