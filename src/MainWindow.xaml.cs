@@ -336,13 +336,13 @@ namespace BravaNex
             {
                 // This file name must match the check in MainWindow_Loaded that decides whether
                 // the shortcut button is enabled.
-                var shortcutsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Galnevo UO.lnk");
+                var shortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Galnevo UO.lnk");
 
                 // The shortcut is built through the WScript.Shell COM object using late binding.
                 // Any failure is swallowed and reported as false.
                 var shellType = Type.GetTypeFromProgID("WScript.Shell");
                 dynamic shell = Activator.CreateInstance(shellType);
-                dynamic shortcut = shell.CreateShortcut(shortcutsPath);
+                dynamic shortcut = shell.CreateShortcut(shortcutPath);
 
                 shortcut.TargetPath = exePath;
                 shortcut.WorkingDirectory = Path.GetDirectoryName(exePath);
@@ -439,11 +439,11 @@ namespace BravaNex
             PlayButton.IsEnabled = false;
             StatusText.Text = "Inicializace…";
 
-            var shortcutsPath = Path.Combine(
+            var shortcutPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                 "Galnevo UO.lnk");
             // The button is offered only when no shortcut exists yet.
-            ShortcutButton.IsEnabled = !File.Exists(shortcutsPath);
+            ShortcutButton.IsEnabled = !File.Exists(shortcutPath);
 
             // install path
             if (File.Exists(ConfigFile))
@@ -1177,19 +1177,19 @@ namespace BravaNex
                         string.Join("\n", errors.Take(15)) + (errors.Count > 15 ? $"\n… a další ({errors.Count - 15})" : ""));
 
                 // Part E: refresh per-file cache for all updated files (post-commit)
-                var cache2 = HashCache.Load(folder);
-                foreach (var uiItem in candidates.Select(c => c.RelPath))
+                var freshCache = HashCache.Load(folder);
+                foreach (var relRaw in candidates.Select(c => c.RelPath))
                 {
-                    var dst = CombineUnderRoot(folder, uiItem);
-                    var mf = remote.Files[uiItem];
+                    var dst = CombineUnderRoot(folder, relRaw);
+                    var mf = remote.Files[relRaw];
                     // Every downloaded file is rechecked by size and full hash, including
                     // size-only types, before its entry is written to a freshly loaded cache.
                     if (!File.Exists(dst) || new FileInfo(dst).Length != mf.Size || !HashMatches(dst, mf.Hash))
-                        throw new InvalidOperationException("Soubor po instalaci nesedí: " + uiItem);
+                        throw new InvalidOperationException("Soubor po instalaci nesedí: " + relRaw);
                     var fi = new FileInfo(dst);
-                    cache2.PutKnown(NormalizeRel(uiItem), fi.Length, fi.LastWriteTimeUtc, (mf.Hash ?? "").ToLowerInvariant());
+                    freshCache.PutKnown(NormalizeRel(relRaw), fi.Length, fi.LastWriteTimeUtc, (mf.Hash ?? "").ToLowerInvariant());
                 }
-                cache2.Save();
+                freshCache.Save();
 
                 EnsureSettingsAfterInstall(folder);
 

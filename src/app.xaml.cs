@@ -137,7 +137,7 @@ namespace BravaNex
                         }
                         else
                         {
-                            // ⚠️ 1) nejdřív zkopíruj source → sameFolderTemp
+                            // ⚠️ 1) nejdřív zkopíruj sourceExe → tempNew
                             File.Copy(sourceExe, tempNew, overwrite: true);
 
                             // 2) holt smaž stará záloha (pokud existuje)
