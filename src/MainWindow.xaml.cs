@@ -367,7 +367,7 @@ namespace BravaNex
             {
                 if (string.IsNullOrEmpty(_installPath)) return;
 
-                var exeTarget = Path.Combine(_installPath, "ClassicUO", "GalnevoUO.exe");
+                var exeTarget = Path.Combine(_installPath, ClientExeRel);
                 var iconPath = GetAssistantIconPath(_installPath, assistantName);
                 CreateOrUpdateDesktopShortcut(exeTarget, iconPath);
             }
@@ -378,7 +378,7 @@ namespace BravaNex
 
         private void CreateShortcut_Click(object sender, RoutedEventArgs e)
         {
-            var exeTarget = Path.Combine(_installPath, "ClassicUO", "GalnevoUO.exe");
+            var exeTarget = Path.Combine(_installPath, ClientExeRel);
 
             // Vyber zdroj ikony podle aktuálního výběru asistenta (fallback Razor Enhanced)
             var selected = (AssistantSelector.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Razor Enhanced";
@@ -721,7 +721,7 @@ namespace BravaNex
 
         private async Task<string> FetchRemoteManifestJsonAsync()
         {
-            var manifestUrl = new Uri("https://updates.example/UOclient/manifest.json");
+            var manifestUrl = new Uri(BuildAnyUrl(BaseUrl, RemoteManifestPath));
             StatusText.Text = "Stahuji manifest (HTTPS)…";
             return await GetStringWithTimeoutAsync(manifestUrl, TimeSpan.FromSeconds(12), 3, "manifest (HTTPS)");
         }
@@ -1125,7 +1125,7 @@ namespace BravaNex
                 // Hashing runs on the thread pool. stepProg was created on the UI thread, so its
                 // reports are posted back there.
                 var candidates = await System.Threading.Tasks.Task.Run(
-                    () => BuildCandidatesAgainstDisk(remote, folder, stepProgress: stepProg, cache: cache, fastMode: true),
+                    () => BuildCandidatesAgainstDisk(remote, folder, stepProgress: stepProg, cache: cache, fastMode: FastMode),
                     _cts.Token);
 
                 Progress_Complete();
