@@ -134,7 +134,7 @@ namespace BravaNex
 
         private static HttpClient NewHttpClient()
         {
-            var http = new HttpClient(new SocketsHttpHandler
+            return new HttpClient(new SocketsHttpHandler
             {
                 AutomaticDecompression = System.Net.DecompressionMethods.GZip |
                                          System.Net.DecompressionMethods.Deflate
@@ -142,7 +142,6 @@ namespace BravaNex
             {
                 Timeout = TimeSpan.FromSeconds(30)
             };
-            return http;
         }
 
         private static async Task<RemoteMeta> LoadRemoteMetaAsync(HttpClient http)

@@ -235,7 +235,7 @@ namespace BravaNex
 
                 File.WriteAllText(p, obj.ToString(Formatting.Indented));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -303,7 +303,7 @@ namespace BravaNex
             if (string.IsNullOrEmpty(_installPath)) return;
 
             // Prefer ComboBoxItem to avoid 'content' missing errors
-            var cbi = (AssistantSelector.SelectedItem as ComboBoxItem);
+            var cbi = AssistantSelector.SelectedItem as ComboBoxItem;
             var assistantName = cbi?.Content?.ToString();
 
             if (!string.IsNullOrEmpty(assistantName))
@@ -355,7 +355,7 @@ namespace BravaNex
                 shortcut.Save();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -371,7 +371,7 @@ namespace BravaNex
                 var iconPath = GetAssistantIconPath(_installPath, assistantName);
                 CreateOrUpdateDesktopShortcut(exeTarget, iconPath);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -704,8 +704,7 @@ namespace BravaNex
                     linked.CancelAfter(perRequestTimeout);
                     using var resp = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, linked.Token);
                     resp.EnsureSuccessStatusCode();
-                    var s = await resp.Content.ReadAsStringAsync(linked.Token);
-                    return s;
+                    return await resp.Content.ReadAsStringAsync(linked.Token);
                 }
                 catch (Exception ex)
                 {
@@ -1150,7 +1149,6 @@ namespace BravaNex
                 // Direct to destination (v1.3.x patch mode)
                 long transferred = 0, prev = 0; double bps = 0;
                 var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
-                prev = 0; bps = 0;
                 // The timer ticks every 0.2 s and inst is bytes per second over the nominal
                 // interval. The speed is smoothed 80/20: 1 MB in one tick gives inst = 5 MB/s, and
                 // from bps 0 the display shows 1 MB/s.
@@ -1250,7 +1248,7 @@ namespace BravaNex
                     NewsStackPanel.Children.Add(block);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 var block = new TextBlock
                 {
