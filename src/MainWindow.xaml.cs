@@ -38,7 +38,7 @@ namespace BravaNex
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
         private readonly SemaphoreSlim _parallelLimiter = new SemaphoreSlim(4);
 
-        // solid-update v1.2.2
+        // solid-update
         private const bool DIRECT_TO_TARGET = true;
         /// <summary>
         /// Entries are lowercase because extensions are lowercased before lookup.
@@ -526,7 +526,7 @@ namespace BravaNex
             Application.Current.Shutdown();
         }
 
-        // ---------- Download with resume + SHA verify (v.DEFAULT -> .partial) ----------
+        // ---------- Download with resume + SHA verify (via .partial) ----------
         private async Task DownloadFileWithRetryAsync(string url, string destination, ManifestFile mf, IProgress<long> prog)
         {
             int attempts = 0;
@@ -847,7 +847,7 @@ namespace BravaNex
             return errors;
         }
 
-        // Download directly into the install root (used for v1.3.x fallback/patch mode)
+        // Download directly into the install root
         private async Task<List<string>> DownloadAllDirectAsync(ManifestRoot remote, string installRoot, List<UpdateItem> items, IProgress<long> byteProgress)
         {
             var errors = new List<string>();
@@ -905,7 +905,7 @@ namespace BravaNex
             WipeDirectory(staging);
         }
 
-        // --- NEW: ask to close running processes that lock files in install folder ---
+        // --- ask to close running processes that lock files in install folder ---
         private bool OfferToCloseRunningClients(string installRoot)
         {
             try
@@ -1146,7 +1146,7 @@ namespace BravaNex
                 Progress_SetRange(totalBytes);
                 StatusText.Text = $"Stahuji {candidates.Count} souborů • {FormatBytes(totalBytes)}";
 
-                // Direct to destination (v1.3.x patch mode)
+                // Direct to destination
                 long transferred = 0, prev = 0; double bps = 0;
                 var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
                 // The timer ticks every 0.2 s and inst is bytes per second over the nominal
@@ -1174,7 +1174,7 @@ namespace BravaNex
                     throw new InvalidOperationException("Některé soubory se nepodařilo stáhnout korektně:\n\n" +
                         string.Join("\n", errors.Take(15)) + (errors.Count > 15 ? $"\n… a další ({errors.Count - 15})" : ""));
 
-                // Part E: refresh per-file cache for all updated files (post-commit)
+                // refresh per-file cache for all updated files
                 var freshCache = HashCache.Load(folder);
                 foreach (var relRaw in candidates.Select(c => c.RelPath))
                 {
