@@ -165,15 +165,6 @@ namespace BravaNex
                 // neúspěch → zkus obnovit původní verzi ze zálohy
                 try
                 {
-                    foreach (var a in args ?? Array.Empty<string>())
-                    {
-                        if (a.StartsWith("--replace=", StringComparison.OrdinalIgnoreCase) ||
-                            a.StartsWith("--replace:", StringComparison.OrdinalIgnoreCase))
-                        {
-                            target = a.Substring(a.IndexOfAny(new[] { '=', ':' }) + 1).Trim('"');
-                        }
-                    }
-
                     if (target != null)
                     {
                         var backup = target + ".bak";
